@@ -9,10 +9,11 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Unidecode.NET;
+using Zennorio.ErrorReport;
 
 namespace rootdetector2
 {
-    public class ErrorReport
+    public class ErrorReport : ErrorReportBuilder
     {
         private readonly List<Attachment> files;
 
@@ -76,6 +77,8 @@ namespace rootdetector2
 
             return false;
         }
+
+        public override void SaveToFile(string filePath) => Save(filePath);
 
         public void Save(string destinationFilePath)
         {

@@ -98,7 +98,7 @@ namespace Zennorio.Log
                 {
                     using (var fileWriterCompressed = File.Create(outputFilePath))
                     {
-                        using (var outStream = new CompressionStream(fileWriterCompressed, compressionLevel: compressionLevel))
+                        using (var outStream = new CompressionStream(fileWriterCompressed, level: compressionLevel))
                         {
                             fileReader.CopyTo(outStream); //a potentially speed buffered copy
                         }
