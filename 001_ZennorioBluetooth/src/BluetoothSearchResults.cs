@@ -428,7 +428,7 @@ namespace Zennorio.Bluetooth
 
 
         // Inner class for the search result items.
-        public class Item : IBluetoothSearchResultItem
+        public class Item : IBluetoothSearchResultItem, IBleSearchResultItem
         {
             internal Item(BluetoothSearchResults<TDevice> owner, TDevice device)
             {

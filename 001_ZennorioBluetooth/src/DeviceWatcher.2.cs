@@ -54,7 +54,7 @@ namespace Zennorio.Bluetooth
                 new DeviceWatcher<BtClassicDevice>(BtClassicAqs_AllDevices,
                                                    RequestedProperties.Classic_All,
                                                    devInfo => new BtClassicDevice(devInfo),
-                                                   stopOnDuplicates: false);
+                                                   isBLE: false);
             return watcher;
         }
     }

@@ -188,7 +188,7 @@ namespace Zennorio.Bluetooth
 
             BtApiSemaphore.Execute(() =>
             {
-                DebugLog(DeviceWatcherLogOptions.WatcherStartNowCalled, "watcher.Start()");
+                DebugLog(DeviceWatcherLogOptions.Start, "watcher.Start()");
                 LastStartTime = DateTime.UtcNow;
                 watcher.Start();
             });
@@ -205,7 +205,7 @@ namespace Zennorio.Bluetooth
             if (CanStop)
                 BtApiSemaphore.Execute(() =>
                 {
-                    DebugLog(DeviceWatcherLogOptions.WatcherStopNowCalled, "watcher.Stop()");
+                    DebugLog(DeviceWatcherLogOptions.Stop, "watcher.Stop()");
 
                     try
                     {
@@ -240,7 +240,7 @@ namespace Zennorio.Bluetooth
                 (bool?)BluetoothDeviceBase.TryGetDeviceProperty(devInfo, "System.Devices.Aep.Bluetooth.Le.IsConnectable") == true ||
                 (bool?)BluetoothDeviceBase.TryGetDeviceProperty(devInfo, "System.Devices.Aep.IsConnected") == true;
 
-            DebugLog(DeviceWatcherLogOptions.DeviceAdded, $"watcher.Added {devInfo.Id} {devInfo.Name} {(isActive ? "connectable" : "unreachable")}");
+            DebugLog(DeviceWatcherLogOptions.Added, $"watcher.Added {devInfo.Id} {devInfo.Name} {(isActive ? "connectable" : "unreachable")}");
 
             // sometimes devices are discovered without a name at first and only get a name upon update
             if (!string.IsNullOrEmpty(devInfo.Name) && (!IsBLE || isActive))
@@ -318,7 +318,7 @@ namespace Zennorio.Bluetooth
             {
                 if (!IsWatching) return; // user probably requested to stop the search
 
-                DebugLog(DeviceWatcherLogOptions.DeviceRemoved, "watcher.Removed " + update.Id);
+                DebugLog(DeviceWatcherLogOptions.Removed, "watcher.Removed " + update.Id);
 
                 TDevice device = validDevices.FindFirst(update.Id);
                 if (device != null)
@@ -356,7 +356,7 @@ namespace Zennorio.Bluetooth
                 {
                     BtApiSemaphore.Execute(() =>
                     {
-                        DebugLog(DeviceWatcherLogOptions.WatcherStopNowCalled, "watcher.Stop()");
+                        DebugLog(DeviceWatcherLogOptions.Stop, "watcher.Stop()");
                         watcher.Stop();
                     });
                 }
@@ -373,7 +373,7 @@ namespace Zennorio.Bluetooth
             {
                 if (IsDisposed) return;
 
-                DebugLog(DeviceWatcherLogOptions.WatcherStopped, "watcher.Stopped");
+                DebugLog(DeviceWatcherLogOptions.Stopped, "watcher.Stopped");
 
                 // restart instead of stop/dispose
                 if (RestartOnStop)
@@ -399,7 +399,7 @@ namespace Zennorio.Bluetooth
 
                     BtApiSemaphore.Execute(() =>
                     {
-                        DebugLog(DeviceWatcherLogOptions.WatcherStartNowCalled, "watcher.Start()");
+                        DebugLog(DeviceWatcherLogOptions.Start, "watcher.Start()");
                         LastStartTime = DateTime.UtcNow;
                         watcher.Start();
                     });

@@ -39,7 +39,7 @@ namespace Zennorio.Bluetooth
                 new DeviceWatcher<BleDevice>(BleAqs_AllDevices,
                                              RequestedProperties.LE_All,
                                              devInfo => new BleDevice(devInfo),
-                                             stopOnDuplicates: true);
+                                             isBLE: true);
             return watcher;
         }
     }

@@ -449,7 +449,7 @@ namespace Zennorio.Bluetooth
 			SetDeviceCurrentlyConnectedTo(null);
 			ClearAddressToConnectTo();
 			GC.Collect();
-			GC.WaitForFullGCComplete();
+			try { GC.WaitForFullGCComplete(); } catch (NotImplementedException) { /* mono does not implement it */ }
 			GC.WaitForPendingFinalizers();
 		}
 

@@ -1,0 +1,61 @@
+using System;
+using System.Threading;
+
+namespace Zennorio.Bluetooth
+{
+	public partial class ReliableBleConnectionManager
+	{
+		#region Device Connection (connecting)
+
+		private async void ConnectToDevice()
+		{
+			int attempt = Interlocked.Increment(ref currentConectToDeviceCount);
+			BleDevice device = null;
+			try
+			{
+				string address = AddressToConnectTo;
+				RaiseDebugLog($"Connecting to {address} (attempt {attempt})");
+				device = await BleDevice.ConnectAsync(address);
+				await device.SubscribeAsync(config.ServiceUuid, config.NotifyCharacteristicUuid, OnCharacteristicNotify);
+
+				if (!IsCurrentConnectAttempt(attempt) || !SetDeviceCurrentlyConnectedTo_IfCurrentlyNull(device)) {
+					RaiseDebugLog($"Connection to {address} no longer needed (attempt {attempt})");
+					device.Dispose();
+					return;
+				}
+				device = null;  // Owned by DeviceCurrentlyConnectedTo from now on.
+
+				var noDataTimeout = new CancellationTokenSource();
+				noDataTimeout.Token.Register(OnNoDataTimeout);
+				SetNoDataTimeout(noDataTimeout);
+				ResetNoDataTimeout();
+
+				ChangeStatusTo(BtManagerStatus.Reachable, expectedOldStatus: BtManagerStatus.Connecting);
+			}
+			catch (Exception ex)
+			{
+				device?.Dispose();
+				RaiseErrorLog("Failed to connect to the device!", ex);
+				await ConnectingFailedDelayAsync();
+				if (!IsCurrentConnectAttempt(attempt)) {
+					RaiseDebugLog($"Aborting {nameof(ConnectToDevice)} after delay in exception handler: attempt {attempt} is outdated");
+					return;
+				}
+				try {
+					BtManagerStatus reconnectStatus = GetReconnectInitialStatus(useInitialDeviceAddress: false);
+					ChangeStatusTo(reconnectStatus, force: true);  // Force: connect again.
+				}
+				catch (Exception reconnectEx) { RaiseErrorLog($"{nameof(ConnectToDevice)} failed to reconnect!", reconnectEx); TryStop(); }
+			}
+		}
+
+		private bool IsCurrentConnectAttempt(int attempt)
+		{
+			return !IsDisposed &&
+				Status_NoDisposeCheck == BtManagerStatus.Connecting &&
+				attempt == Interlocked.CompareExchange(ref currentConectToDeviceCount, 0, 0);
+		}
+
+		#endregion
+	}
+}
