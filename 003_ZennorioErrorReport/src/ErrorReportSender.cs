@@ -50,7 +50,7 @@ namespace Zennorio.ErrorReport
                 form.Add(content, "file", fileName);
 
                 using (HttpResponseMessage response = await client.PostAsync(
-                    URL_HTTPS,
+                    Zennorio.Utils.ZennorioUtils.ResolveServerUrl(URL_HTTPS),
                     form,
                     cancellationToken))
                 {

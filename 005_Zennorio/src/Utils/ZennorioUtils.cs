@@ -5,7 +5,7 @@ using Microsoft.Win32;
 
 namespace Zennorio.Utils
 {
-    public static class ZennorioUtils
+    public static partial class ZennorioUtils
     {
         /// <summary>
         /// Raised by the Zennorio libraries for errors they swallow: (library, message, exception, caller).
