@@ -25,7 +25,7 @@ using Zennorio.Updater2.Gui;
 using Zennorio.Updater2;
 using Zennorio.Gui;
 using System.ComponentModel;
-using InterProcessComm;
+using static rootdetector2.InterProcessComm;
 using ClosedXML.Excel;
 using Zennorio.SerialPort;
 using Zennorio.SerialPort.Zennorio3D;
@@ -44,7 +44,7 @@ namespace rootdetector2
 {
 	public class MainForm : Form
 	{
-		private const int ProjectFormatVersion = 2;
+		internal const int ProjectFormatVersion = 2;
 
 
 		internal readonly CommunicationManager comm;
@@ -2122,7 +2122,7 @@ namespace rootdetector2
 		}
 
         private bool ShowUpdater(out bool checkInternet) {
-			Version currentAppVersion = Version.Parse(VersionString);
+			System.Version currentAppVersion = System.Version.Parse(VersionString);
             checkInternet = true;
 			var integration = new UpdaterIntegration();
             string appDirPath = GetAppDirectory();
@@ -2457,7 +2457,7 @@ namespace rootdetector2
 			var angleLabels  = dataPoints.Select(t => ToString(t.angle.Degrees, 0) + "°").ToArray();
 
 			var polarAxis = plot.Add.PolarAxis(1);
-			polarAxis.RotationDegrees = -90;
+			polarAxis.Rotation = ScottPlot.Angle.FromDegrees(90);
 
 			double measurementMaxVelocityMps = velocities.Max();
 			double velocityStepMps = VelocitySteps.Select(vs => 
@@ -2471,7 +2471,7 @@ namespace rootdetector2
 			double[] velocityLabelsMps = Enumerable.Range(start: 1, count: velocityStepCount).Select(i => i*velocityStepMps).ToArray();
 			String[]   velocityLabels  = velocityLabelsMps.Select(v => ToString(v, 0) + " [m/s]").ToArray();
 			
-			polarAxis.SetSpokes(angles, oppositeValue: canvasMaxVelocityMps, labels: angleLabels);
+			polarAxis.SetSpokes(angles, length: canvasMaxVelocityMps, labels: angleLabels);
 			polarAxis.Spokes.ForEach(s => {
 				s.LineColor = s.LineColor.WithAlpha(95);
 				s.LineWidth = (float/*!*/)RenderControl.GetSize(1, 0.002, clientSize);
@@ -2489,7 +2489,7 @@ namespace rootdetector2
 				}
 			}
 
-			var polygonPts = polygonVertices.Select(t => polarAxis.GetCoordinates(rho: t.velocity.MetersPerSecond, theta: -t.angle.Degrees)).ToArray();
+			var polygonPts = polygonVertices.Select(t => polarAxis.GetCoordinates(radius: t.velocity.MetersPerSecond, degrees: -t.angle.Degrees)).ToArray();
 			var polygon = plot.Add.Polygon(polygonPts);
 			polygon.LineColor = Colors.Blue    .WithAlpha(96);
 			polygon.FillColor = Colors.LightBlue.WithAlpha(128);
@@ -2499,18 +2499,18 @@ namespace rootdetector2
 			if (selectedMeasurement != null) {
 				Angle angle = selectedMeasurement.AngleOverride ?? ring.GetAngle(selectedMeasurement.NumSteps);
 				Speed velocity = project.GetVelocity(ring.Radius, selectedMeasurement.RawTimesUs);
-				var pt = polarAxis.GetCoordinates(rho: velocity.MetersPerSecond, theta: -angle.Degrees);
+				var pt = polarAxis.GetCoordinates(radius: velocity.MetersPerSecond, degrees: -angle.Degrees);
 				plot.Add.Marker(pt, MarkerShape.FilledCircle, size: 10, color: Colors.Red);
 			}
 			var polarAxis2 = plot.Add.PolarAxis(1);
-			polarAxis2.RotationDegrees = -90;
-			polarAxis2.SetCircles(radii: velocityLabelsMps, velocityLabels);
+			polarAxis2.Rotation = ScottPlot.Angle.FromDegrees(90);
+			polarAxis2.SetCircles(positions: velocityLabelsMps, velocityLabels);
             polarAxis2.Circles.ForEach(c => {
 				c.LabelStyle.Bold      = true;
 				c.LabelStyle.FontSize  = (float/*!*/)RenderControl.GetSize(12, 0.027, clientSize);
 				c.LineColor            = c.LineColor.WithAlpha(95);
             });
-			polarAxis2.SetSpokes(angles, oppositeValue: canvasMaxVelocityMps, labels: angleLabels);
+			polarAxis2.SetSpokes(angles, length: canvasMaxVelocityMps, labels: angleLabels);
 			polarAxis2.Spokes.ForEach(s => { 
 				s.LabelStyle.ForeColor = Colors.Transparent;
 				s.LineColor            = Colors.Transparent;

@@ -1,4 +1,4 @@
-using InterProcessComm;
+using static rootdetector2.InterProcessComm;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;

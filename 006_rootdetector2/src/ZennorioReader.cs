@@ -3,7 +3,7 @@ using Zennorio.SerialPort.Zennorio3D;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using static rootdetector2.SerialCommunication;
+using SerialCommunication;
 
 namespace rootdetector2
 {

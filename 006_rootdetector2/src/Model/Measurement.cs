@@ -12,15 +12,15 @@ namespace rootdetector2.Model
     /// </summary>
     public class Measurement
     {
-        internal Measurement(int numSteps, IReadOnlyList<int> timesUs)
+        internal Measurement(int num, IReadOnlyList<int> rawTimesUs)
         {
-            if (!IsValidNumSteps(numSteps))
-                throw new ArgumentOutOfRangeException(nameof(numSteps));
-            if (!IsValidRawTimesUs(timesUs))
+            if (!IsValidNumSteps(num))
+                throw new ArgumentOutOfRangeException(nameof(num));
+            if (!IsValidRawTimesUs(rawTimesUs))
                 throw new ArgumentException("Must specify at least one time measurement!");
-            NumSteps = numSteps;
+            NumSteps = num;
             var list = new List<int>();
-            list.AddRange(timesUs);
+            list.AddRange(rawTimesUs);
             RawTimesUs = list;
         }
         /// <summary>
