@@ -117,7 +117,7 @@ namespace rootdetector2
                 Maximum = 100000,
             };
             input.ValueChanged += (sender, oldValue, newValue) => UpdateOkButton();
-            Controls.Add(new Label { Text = Translations.Get(labelKey)?.Replace("\n", " "), Location = new Point(10, top + 3), Size = new Size(118, 20) });
+            Controls.Add(new Label { Text = Translations.Get(labelKey)?.Replace("\r\n", " "), Location = new Point(10, top + 3), Size = new Size(118, 20) });
             Controls.Add(input);
             return input;
         }

@@ -86,10 +86,10 @@ namespace rootdetector2
                 Font = new Font(FontFamily.GenericSansSerif, 6.5f),
                 Size = new Size(34, 20),
                 FlatStyle = FlatStyle.Flat,
-                Anchor = AnchorStyles.Top | AnchorStyles.Right,
                 TabStop = false,
             };
             button.Location = new Point(parent.ClientSize.Width - button.Width - 4, 4);
+            parent.SizeChanged += (sender, e) => button.Left = parent.ClientSize.Width - button.Width - 4;
             return button;
         }
 
@@ -171,7 +171,7 @@ namespace rootdetector2
 
             g.SmoothingMode = SmoothingMode.AntiAlias;
             double maxRadiusM = project.Rings.Select(r => r.Radius.Meters).DefaultIfEmpty(0).Max();
-            maxRadiusM = Math.Max(Math.Max(maxRadiusM, RootCollarDiameterM / 2), 0.01);
+            maxRadiusM = Math.Max(Math.Max(maxRadiusM, RootCollarDiameterM), 0.01);
             float scale = (float)(0.9 * Math.Min(size.Width, size.Height) / 2 / maxRadiusM); // pixels per meter
             var center = new PointF(size.Width / 2f, size.Height / 2f);
             float lineWidth = (float)GetSize(1, 0.002, size);

@@ -48,5 +48,14 @@ namespace rootdetector2
     public class RefreshItemsComboBox : ComboBox
     {
         public new void RefreshItems() => base.RefreshItems();
+
+        /// <summary>
+        /// The box fills what its table cell gives it, so a width set for it is not kept as its own:
+        /// mono's TableLayoutPanel would widen the auto-sized column it spans and push the Open button out.
+        /// </summary>
+        protected override void SetBoundsCore(int x, int y, int width, int height, BoundsSpecified specified)
+        {
+            base.SetBoundsCore(x, y, width, height, Dock == DockStyle.Fill ? specified & ~BoundsSpecified.Width : specified);
+        }
     }
 }

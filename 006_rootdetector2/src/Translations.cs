@@ -34,7 +34,7 @@ namespace rootdetector2
         private static readonly ConcurrentDictionary<CultureInfo, Translator> translators = new ConcurrentDictionary<CultureInfo, Translator>();
 
         /// <summary>English (the resources' neutral language) first, then Hungarian.</summary>
-        public static CultureInfo[] SupportedLanguages { get; } = { CultureInfo.GetCultureInfo("en"), CultureInfo.GetCultureInfo("hu") };
+        public static CultureInfo[] SupportedLanguages { get; } = { CultureInfo.GetCultureInfo("en-US"), CultureInfo.GetCultureInfo("hu-HU") };
 
         /// <summary>The same language, else the same language of another country, else English.</summary>
         public static CultureInfo GetClosestSupportedLanguage(CultureInfo culture)

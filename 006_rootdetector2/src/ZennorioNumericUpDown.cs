@@ -50,21 +50,17 @@ namespace rootdetector2
         private static readonly Color InvalidBackColor = Color.MistyRose;
 
         private readonly TextBox textBox;
+        private readonly ArrowButton upButton;
+        private readonly ArrowButton downButton;
         private ValueSnapshot snapshot = new ValueSnapshot("", null, ValidationSuccess.None);
         private bool isSettingText;
 
         public ZennorioNumericUpDown()
         {
-            textBox = new TextBox { Dock = DockStyle.Fill, TextAlign = HorizontalAlignment.Right };
-            var upButton = new Button { Text = "▲", Dock = DockStyle.Top, Height = 10, TabStop = false, FlatStyle = FlatStyle.Flat, Font = new Font(Font.FontFamily, 4.5f) };
-            var downButton = new Button { Text = "▼", Dock = DockStyle.Bottom, Height = 10, TabStop = false, FlatStyle = FlatStyle.Flat, Font = new Font(Font.FontFamily, 4.5f) };
-            upButton.FlatAppearance.BorderSize = 0;
-            downButton.FlatAppearance.BorderSize = 0;
-            var arrows = new Panel { Dock = DockStyle.Right, Width = 16 };
-            arrows.Controls.Add(upButton);
-            arrows.Controls.Add(downButton);
-            Controls.Add(textBox);
-            Controls.Add(arrows);
+            textBox = new TextBox { TextAlign = HorizontalAlignment.Right };
+            upButton = new ArrowButton(up: true);
+            downButton = new ArrowButton(up: false);
+            Controls.AddRange(new Control[] { textBox, upButton, downButton });
 
             upButton.Click += (sender, e) => Step(+1);
             downButton.Click += (sender, e) => Step(-1);
@@ -185,6 +181,37 @@ namespace rootdetector2
             {
                 Step(e.KeyCode == Keys.Up ? +1 : -1);
                 e.Handled = true;
+            }
+        }
+
+        protected override void OnLayout(LayoutEventArgs e)
+        {
+            base.OnLayout(e);
+            const int arrowWidth = 16;
+            textBox.Bounds = new Rectangle(0, 0, Math.Max(0, Width - arrowWidth), Height);
+            upButton.Bounds = new Rectangle(Width - arrowWidth, 0, arrowWidth, Height / 2);
+            downButton.Bounds = new Rectangle(Width - arrowWidth, Height / 2, arrowWidth, Height - Height / 2);
+        }
+
+        /// <summary>A small button with a triangle pointing up or down.</summary>
+        private sealed class ArrowButton : Button
+        {
+            private readonly bool up;
+
+            internal ArrowButton(bool up)
+            {
+                this.up = up;
+                TabStop = false;
+            }
+
+            protected override void OnPaint(PaintEventArgs e)
+            {
+                base.OnPaint(e);
+                float cx = Width / 2f, cy = Height / 2f, half = Math.Min(Width, Height) / 4f;
+                var triangle = up
+                    ? new[] { new PointF(cx - half, cy + half / 2), new PointF(cx + half, cy + half / 2), new PointF(cx, cy - half / 2) }
+                    : new[] { new PointF(cx - half, cy - half / 2), new PointF(cx + half, cy - half / 2), new PointF(cx, cy + half / 2) };
+                e.Graphics.FillPolygon(Enabled ? SystemBrushes.ControlText : SystemBrushes.GrayText, triangle);
             }
         }
 
