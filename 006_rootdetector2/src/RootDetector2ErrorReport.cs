@@ -212,6 +212,7 @@ namespace rootdetector2
                 };
                 Controls.AddRange(new Control[] { message, details, sendButton, closeButton });
                 CancelButton = closeButton;
+                ActiveControl = sendButton;
             }
         }
     }

@@ -105,7 +105,7 @@ namespace rootdetector2.Model
             };
             for (int i = 0; i < values.Length; i++)
             {
-                sheet.Cell(i + 1, 1).Value = Translations.Get(values[i].key)?.Replace(Environment.NewLine, " ").Replace("\n", " ");
+                sheet.Cell(i + 1, 1).Value = Translations.Get(values[i].key)?.Replace("\r\n", " ");
                 sheet.Cell(i + 1, 2).Value = values[i].value;
             }
 
