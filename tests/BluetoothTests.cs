@@ -81,7 +81,7 @@ namespace rootdetector2.Tests
                 manager.Notify += (timestamp, value) => { lock (received) received.Append(Encoding.ASCII.GetString(value.Bytes)); };
 
                 manager.Start();
-                Assert.True(WaitUntil(() => manager.Status == BtManagerStatus.Reachable));
+                Assert.True(WaitUntil(() => statuses.Contains(BtManagerStatus.Reachable)));
                 Assert.Equal(new[] { BtManagerStatus.Connecting, BtManagerStatus.Reachable }, statuses.ToArray());
                 Assert.Equal((DeviceB, "Root Detector B"), manager.LastDeviceInfo);
 

@@ -14,5 +14,12 @@ namespace rootdetector2.Tests
             Directory.CreateDirectory(path);
             return path;
         }
+
+        /// <summary>Points the program's app folder (ApplicationData/rootdetector2) at a new temporary folder.</summary>
+        internal static string NewAppDirectory()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewTempDir());
+            return MainForm.GetAppDirectory();
+        }
     }
 }
