@@ -142,6 +142,7 @@ namespace rootdetector2.Tests
         {
             Environment.SetEnvironmentVariable("ZENNORIO_BT_RADIO", "hci0");
             Environment.SetEnvironmentVariable("ZENNORIO_BT_BLE_DEVICES", "C0:FF:EE:00:00:07=Root Detector BLE");
+            BleDeviceSearch.Stop(); // (a MainForm of another test may have started it)
             var comm = new CommunicationManager();
             try
             {

@@ -49,7 +49,8 @@ namespace rootdetector2.Tests
                 FLog.LogFileOpened -= onOpened;
             }
 
-            Assert.Equal(new[] { "first debug", "second warn", "third error" }, messages);
+            var expected = new[] { "first debug", "second warn", "third error" };
+            Assert.Equal(expected, messages.Where(expected.Contains)); // (a MainForm of another test may log too)
             var file = Assert.Single(Directory.GetFiles(dir, "test_*.csv"));
             Assert.Equal(file, openedPath);
             var text = File.ReadAllText(file);

@@ -126,7 +126,7 @@ namespace rootdetector2.Tests
                 Assert.Equal(2, workbook.Worksheets.Count);
                 var sheet = workbook.Worksheet(1);
                 Assert.Equal(1.2, sheet.Cell(1, 2).GetDouble(), 9);
-                Assert.Equal("dist [m]", sheet.Cell(8, 1).GetString());
+                Assert.Equal(Translations.Get("distanceColumn"), sheet.Cell(8, 1).GetString());
                 // newest first, as in the table: steps 1 (angle override 47.5°) then 0
                 Assert.Equal(new object[] { 1.0, 48.0, 600.0, 1667.0, 1.0, 0.0 }, Enumerable.Range(1, 6).Select(c => (object)sheet.Cell(9, c).GetDouble()));
                 Assert.Equal(30.0, sheet.Cell(10, 2).GetDouble());
