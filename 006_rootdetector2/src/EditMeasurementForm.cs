@@ -53,17 +53,23 @@ namespace rootdetector2
 
         public Measurement InputMeasurement { get; set; }
 
-        /// <summary>A new measurement with the edits; the angle is an override only if it differs from the angle of the steps.</summary>
-        public Measurement OutputMeasurement
+        /// <summary>
+        /// A new measurement with the edits (one instance, made when OK closes the window); the angle is an
+        /// override only if it differs from the angle of the steps.
+        /// </summary>
+        public Measurement OutputMeasurement { get; private set; }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            get
-            {
-                var output = new Measurement(num: InputMeasurement.NumSteps, rawTimesUs: ParseTimes());
-                double angleDeg = (double)angleInput.Value.Value;
-                bool isStepAngle = Math.Abs(Ring.GetAngle(InputMeasurement.NumSteps).Degrees - angleDeg) < 0.05;
-                output.AngleOverride = isStepAngle && InputMeasurement.AngleOverride == null ? (Angle?)null : Angle.FromDegrees(angleDeg);
-                return output;
-            }
+            base.OnFormClosing(e);
+            if (DialogResult != DialogResult.OK)
+                return;
+
+            var output = new Measurement(num: InputMeasurement.NumSteps, rawTimesUs: ParseTimes());
+            double angleDeg = (double)angleInput.Value.Value;
+            bool isStepAngle = Math.Abs(Ring.GetAngle(InputMeasurement.NumSteps).Degrees - angleDeg) < 0.05;
+            output.AngleOverride = isStepAngle && InputMeasurement.AngleOverride == null ? (Angle?)null : Angle.FromDegrees(angleDeg);
+            OutputMeasurement = output;
         }
 
         protected override void OnLoad(EventArgs e)

@@ -56,6 +56,7 @@ namespace Zennorio.Updater2.Gui
             cancelButton.Click += (sender, e) => Close();
             Controls.AddRange(new Control[] { versionsLabel, changelogTextBox, progressBar, downloadButton, cancelButton });
             AcceptButton = downloadButton;
+            ActiveControl = downloadButton;
         }
 
         /// <param name="startDownloadNow">True: the download starts as soon as the window shows.</param>
