@@ -31,18 +31,6 @@ namespace rootdetector2.Tests
                 Environment.SetEnvironmentVariable(name, null);
         }
 
-        private static bool WaitUntil(Func<bool> condition, double seconds = 10)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline)
-                    return false;
-                Thread.Sleep(20);
-            }
-            return true;
-        }
-
         [Fact]
         public void A_BLE_search_finds_the_devices_with_their_addresses_and_names()
         {
@@ -53,7 +41,7 @@ namespace rootdetector2.Tests
             {
                 search.StartSearch(true);
                 Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
-                Assert.True(WaitUntil(() => search.GetSnapshot().Length == 2));
+                Assert.True(TestDirs.WaitUntil(() => search.GetSnapshot().Length == 2));
 
                 var found = search.GetSnapshot().OrderBy(item => item.BluetoothAddress)
                     .Select(item => (item.BluetoothAddress, item.LastNameSeen)).ToArray();
@@ -81,12 +69,12 @@ namespace rootdetector2.Tests
                 manager.Notify += (timestamp, value) => { lock (received) received.Append(Encoding.ASCII.GetString(value.Bytes)); };
 
                 manager.Start();
-                Assert.True(WaitUntil(() => statuses.Contains(BtManagerStatus.Reachable)));
+                Assert.True(TestDirs.WaitUntil(() => statuses.Contains(BtManagerStatus.Reachable)));
                 Assert.Equal(new[] { BtManagerStatus.Connecting, BtManagerStatus.Reachable }, statuses.ToArray());
                 Assert.Equal((DeviceB, "Root Detector B"), manager.LastDeviceInfo);
 
                 File.AppendAllText(dataFile, "IN 00 12345 00010\r\nIN 01 00012 23456\r\n");
-                Assert.True(WaitUntil(() => { lock (received) return received.ToString() == "IN 00 12345 00010\r\nIN 01 00012 23456\r\n"; }));
+                Assert.True(TestDirs.WaitUntil(() => { lock (received) return received.ToString() == "IN 00 12345 00010\r\nIN 01 00012 23456\r\n"; }));
 
                 manager.Stop();
                 Assert.Equal(BtManagerStatus.Dormant, manager.Status);
@@ -104,7 +92,7 @@ namespace rootdetector2.Tests
                 Assert.Equal(BtManagerStatus.NoBluetooth, manager.Status);
 
                 Environment.SetEnvironmentVariable("ZENNORIO_BT_RADIO", "hci0");
-                Assert.True(WaitUntil(() => manager.Status == BtManagerStatus.Reachable));
+                Assert.True(TestDirs.WaitUntil(() => manager.Status == BtManagerStatus.Reachable));
             }
         }
 
@@ -120,7 +108,7 @@ namespace rootdetector2.Tests
             {
                 manager.Start();
                 Assert.Equal(BtManagerStatus.Searching, manager.Status);
-                Assert.True(WaitUntil(() => manager.Status == BtManagerStatus.Reachable));
+                Assert.True(TestDirs.WaitUntil(() => manager.Status == BtManagerStatus.Reachable));
                 Assert.Equal(DeviceA, manager.LastDeviceInfo.address);
             }
         }

@@ -35,13 +35,6 @@ namespace rootdetector2.Tests
                 return zip.Entries.Select(e => e.FullName).OrderBy(n => n).ToArray();
         }
 
-        private static bool WaitUntil(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-                Thread.Sleep(100);
-            return condition();
-        }
-
         [Fact]
         public void The_exception_text_holds_the_inner_exceptions_and_the_data()
         {
@@ -89,7 +82,7 @@ namespace rootdetector2.Tests
             server.Start();
             RootDetector2ErrorReport.BeginSendUnsentReports();
 
-            Assert.True(WaitUntil(() => Directory.GetFiles(reportsDir).Length == 0));
+            Assert.True(TestDirs.WaitUntil(() => Directory.GetFiles(reportsDir).Length == 0));
             Assert.Equal(Path.GetFileName(unsent), Path.GetFileName(Assert.Single(Directory.GetFiles(server.UploadsDir))));
         }
     }

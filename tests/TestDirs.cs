@@ -15,6 +15,18 @@ namespace rootdetector2.Tests
             return path;
         }
 
+        internal static bool WaitUntil(Func<bool> condition, double seconds = 10)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    return false;
+                System.Threading.Thread.Sleep(20);
+            }
+            return true;
+        }
+
         /// <summary>Points the program's app folder (ApplicationData/rootdetector2) at a new temporary folder.</summary>
         internal static string NewAppDirectory()
         {

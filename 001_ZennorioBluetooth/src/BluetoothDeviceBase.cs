@@ -103,7 +103,8 @@ namespace Zennorio.Bluetooth
             return ulong.Parse(address.Replace(":", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
         }
 
-        internal static string FormatAddress(ulong address)
+        /// <returns>"AA:BB:CC:DD:EE:FF"</returns>
+        public static string FormatAddress(ulong address)
         {
             string hex = address.ToString("X12", CultureInfo.InvariantCulture);
             return string.Join(":", Enumerable.Range(0, 6).Select(i => hex.Substring(2 * i, 2)));

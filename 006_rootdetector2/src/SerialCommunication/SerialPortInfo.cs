@@ -39,7 +39,7 @@ namespace SerialCommunication
                 var btPort = btPorts?.FirstOrDefault(bt => string.Equals(bt.PortName, port.PortName, StringComparison.OrdinalIgnoreCase));
                 return btPort == null
                     ? port
-                    : new SerialPortInfo(port.PortName, "Bluetooth " + BluetoothSerialPortInfo.FormatAddress(btPort.BluetoothAddress64), btPort.BluetoothAddress64);
+                    : new SerialPortInfo(port.PortName, "Bluetooth " + Zennorio.Bluetooth.BluetoothDeviceBase.FormatAddress(btPort.BluetoothAddress64), btPort.BluetoothAddress64);
             }).ToArray();
         }
     }
@@ -98,12 +98,6 @@ namespace SerialCommunication
 
                 return new BluetoothSerialPortInfo(portName, address);
             }
-        }
-
-        internal static string FormatAddress(ulong address)
-        {
-            string hex = address.ToString("X12", CultureInfo.InvariantCulture);
-            return string.Join(":", Enumerable.Range(0, 6).Select(i => hex.Substring(2 * i, 2)));
         }
     }
 }
