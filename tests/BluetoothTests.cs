@@ -106,9 +106,11 @@ namespace rootdetector2.Tests
             };
             using (var manager = ReliableBleConnectionManager.From(config))
             {
+                var statuses = new ConcurrentQueue<BtManagerStatus>();
+                manager.StatusChanged += statuses.Enqueue;
                 manager.Start();
                 Assert.Equal(BtManagerStatus.Searching, manager.Status);
-                Assert.True(TestDirs.WaitUntil(() => manager.Status == BtManagerStatus.Reachable));
+                Assert.True(TestDirs.WaitUntil(() => statuses.Contains(BtManagerStatus.Reachable)));
                 Assert.Equal(DeviceA, manager.LastDeviceInfo.address);
             }
         }

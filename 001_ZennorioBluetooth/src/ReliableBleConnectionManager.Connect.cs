@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Zennorio.Bluetooth
 {
@@ -13,6 +14,7 @@ namespace Zennorio.Bluetooth
 			BleDevice device = null;
 			try
 			{
+				await Task.Yield();  // Let ChangeStatusTo raise Connecting before a quick connection raises Reachable.
 				string address = AddressToConnectTo;
 				RaiseDebugLog($"Connecting to {address} (attempt {attempt})");
 				device = await BleDevice.ConnectAsync(address);

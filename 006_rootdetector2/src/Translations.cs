@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Resources;
 
 namespace rootdetector2
 {
@@ -53,7 +52,7 @@ namespace rootdetector2
         public static IReadOnlyDictionary<string, string> GetDict(CultureInfo culture, bool isForWinForms)
         {
             var translator = GetTranslator(GetClosestSupportedLanguage(culture));
-            var keys = new ResourceManager(ResourceBaseName, typeof(AllTranslations).Assembly)
+            var keys = strings.ResourceManager
                 .GetResourceSet(CultureInfo.InvariantCulture, createIfNotExists: true, tryParents: true)
                 .Cast<DictionaryEntry>()
                 .Select(entry => (string)entry.Key)

@@ -28,14 +28,11 @@ namespace rootdetector2
 
         public sealed class ValueSnapshot
         {
-            internal ValueSnapshot(string text, decimal? parsedNumber, ValidationSuccess validationSuccess)
+            internal ValueSnapshot(decimal? parsedNumber, ValidationSuccess validationSuccess)
             {
-                Text = text;
                 ParsedNumber = parsedNumber;
                 ValidationSuccess = validationSuccess;
             }
-
-            public string Text { get; }
 
             public decimal? ParsedNumber { get; }
 
@@ -52,7 +49,7 @@ namespace rootdetector2
         private readonly TextBox textBox;
         private readonly ArrowButton upButton;
         private readonly ArrowButton downButton;
-        private ValueSnapshot snapshot = new ValueSnapshot("", null, ValidationSuccess.None);
+        private ValueSnapshot snapshot = new ValueSnapshot(null, ValidationSuccess.None);
         private bool isSettingText;
 
         public ZennorioNumericUpDown()
@@ -129,7 +126,7 @@ namespace rootdetector2
         {
             string normalized = text.Trim().Replace(',', '.');
             if (!decimal.TryParse(normalized, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal number))
-                return new ValueSnapshot(text, null, ValidationSuccess.None);
+                return new ValueSnapshot(null, ValidationSuccess.None);
 
             var success = ValidationSuccess.ParseOk;
             if (Minimum <= number && number <= Maximum)
@@ -138,10 +135,10 @@ namespace rootdetector2
             if (separator < 0 || normalized.Length - separator - 1 <= MaxDecimalPlaces)
                 success |= ValidationSuccess.DecimalPlacesOk;
 
-            snapshot = new ValueSnapshot(text, number, success); // the validator may read this control's state
+            snapshot = new ValueSnapshot(number, success); // the validator may read this control's state
             if (success.HasFlag(ValidationSuccess.Ok) && (ValueValidator?.Invoke(number) ?? true))
                 success |= ValidationSuccess.ValidatorOk;
-            return new ValueSnapshot(text, number, success);
+            return new ValueSnapshot(number, success);
         }
 
         private void SetText(string text)

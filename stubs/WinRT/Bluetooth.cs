@@ -195,7 +195,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             bool notify = clientCharacteristicConfigurationDescriptorValue == GattClientCharacteristicConfigurationDescriptorValue.Notify;
             if (result == GattCommunicationStatus.Success && notify && Interlocked.Exchange(ref isNotifying, 1) == 0)
             {
-                new Thread(NotifyAppendedBytes) { IsBackground = true, Name = "StandIn BLE notify" }.Start();
+                string path = StandInBluetooth.BleDataPath;
+                long start = File.Exists(path) ? new FileInfo(path).Length : 0; // bytes appended from now on are notified
+                if (!string.IsNullOrEmpty(path))
+                    new Thread(() => NotifyAppendedBytes(path, start)) { IsBackground = true, Name = "StandIn BLE notify" }.Start();
             }
             else if (!notify)
             {
@@ -208,19 +211,14 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         private bool IsNotifying => Volatile.Read(ref isNotifying) != 0 && !device.IsDisposed &&
             device.ConnectionStatus == BluetoothConnectionStatus.Connected;
 
-        private void NotifyAppendedBytes()
+        /// <param name="start">Where the appended bytes start (a pipe can't seek: all it delivers is new).</param>
+        private void NotifyAppendedBytes(string path, long start)
         {
-            string path = StandInBluetooth.BleDataPath;
-            if (string.IsNullOrEmpty(path))
-            {
-                return;
-            }
-
             using (var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
             {
                 if (stream.CanSeek)
                 {
-                    stream.Seek(0, SeekOrigin.End);
+                    stream.Seek(start, SeekOrigin.Begin);
                 }
 
                 var buffer = new byte[20]; // one BLE notification carries at most 20 bytes by default
