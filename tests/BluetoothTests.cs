@@ -113,6 +113,20 @@ namespace rootdetector2.Tests
                 Assert.True(TestDirs.WaitUntil(() => statuses.Contains(BtManagerStatus.Reachable)));
                 Assert.Equal(DeviceA, manager.LastDeviceInfo.address);
             }
+
+            using (var manager = ReliableBleConnectionManager.From(config))
+            {
+                var stopped = new ManualResetEventSlim();
+                manager.DebugLog += (message, exception, file, member, line) =>
+                {
+                    if (!message.Contains("Device found")) return;
+                    manager.Stop(); // stopped just after the device was found while searching
+                    stopped.Set();
+                };
+                manager.Start();
+                Assert.True(stopped.Wait(TimeSpan.FromSeconds(10)));
+                Assert.False(TestDirs.WaitUntil(() => manager.Status != BtManagerStatus.Dormant, 1));
+            }
         }
 
         [Fact]

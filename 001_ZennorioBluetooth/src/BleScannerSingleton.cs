@@ -87,9 +87,9 @@ namespace Zennorio.Bluetooth
 
                 finishedSearch = search;
                 search = null;
+                radioCheckTimer.Stop();
             }
 
-            radioCheckTimer.Stop();
             finishedSearch?.ReleaseSearchAndDeviceResources(null);
         }
 
@@ -152,15 +152,19 @@ namespace Zennorio.Bluetooth
 
             if (item.IsVisible && !wasReported && listener.IsRelevantDevice(item))
             {
+                bool added;
                 lock (sync)
-                    reportedAddresses.Add(address);
-                listener.OnDeviceAdded(item);
+                    added = reportedAddresses.Add(address);
+                if (added)
+                    listener.OnDeviceAdded(item);
             }
             else if (!item.IsVisible && wasReported)
             {
+                bool removed;
                 lock (sync)
-                    reportedAddresses.Remove(address);
-                listener.OnDeviceRemoved(item);
+                    removed = reportedAddresses.Remove(address);
+                if (removed)
+                    listener.OnDeviceRemoved(item);
             }
         }
 

@@ -219,6 +219,7 @@ namespace Zennorio.Bluetooth
             // Only locked functions are used here that do their work within one transaction.
             if (@add)
             {
+                RegisterDeviceWatcherEvents(false); // a search started again while running subscribes once
                 watcher.DeviceAdded += Watcher_DeviceAdded;
                 watcher.DeviceRemoved += Watcher_DeviceRemoved;
                 watcher.SearchStop += Watcher_SearchStop;
@@ -520,6 +521,7 @@ namespace Zennorio.Bluetooth
             // Locks strategy: TAP::1 [R.01]
             internal void OnSearchStart()
             {
+                Device.PropertyChanged -= Device_PropertyChanged; // once, also when a search starts again
                 Device.PropertyChanged += Device_PropertyChanged; // LBYL
             }
 

@@ -356,7 +356,7 @@ namespace Zennorio.Bluetooth
 				if (found)
 				{
 					RaiseDebugLog($"Device found: {device.LastNameSeen} ({device.BluetoothAddress})");
-					ChangeStatusTo(BtManagerStatus.Connecting);
+					ChangeStatusTo(BtManagerStatus.Connecting, expectedOldStatus: BtManagerStatus.Searching);
 				}
 				else
 				{
@@ -553,6 +553,7 @@ namespace Zennorio.Bluetooth
 			ErrorLog = null;
 			StatusChanged = null;
 			Notify = null;
+			LastDeviceInfoChanged = null;
 		}
 
 		private void RaiseDebugLog(string message, Exception exception = null, [CallerFilePath] string file = "", [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
