@@ -104,5 +104,37 @@ namespace rootdetector2.Tests
             Assert.True(File.Exists(newer));
             Assert.Equal(2, Directory.GetFiles(dir).Length);
         }
+
+        [Fact]
+        public void Opening_a_log_file_deletes_only_its_own_oldest_files_beyond_the_file_count()
+        {
+            string olderFLogDir = Path.Combine(dir, "flog");
+            Directory.CreateDirectory(olderFLogDir);
+            Zennorio.FLog.FLog.DirPath = olderFLogDir;
+            Zennorio.FLog.FLog.FileNamePrefix = "test_";
+            foreach (var logDir in new[] { dir, olderFLogDir })
+                foreach (var name in new[] { "other_2019-01-01.csv", "test_2020-01-01.csv", "test_2020-01-02.csv" })
+                    File.WriteAllText(Path.Combine(logDir, name), "");
+            FLog.MaxLogFileCount = 1;
+            Zennorio.FLog.FLog.MaxLogFileCount = 1;
+            try
+            {
+                FLog.Debug("opens a new log file");
+                Zennorio.FLog.FLog.Debug("opens a new log file");
+            }
+            finally
+            {
+                FLog.MaxLogFileCount = 180;
+                Zennorio.FLog.FLog.MaxLogFileCount = 180;
+                Zennorio.FLog.FLog.CloseCurrentLogFile();
+            }
+
+            foreach (var logDir in new[] { dir, olderFLogDir })
+            {
+                Assert.True(File.Exists(Path.Combine(logDir, "other_2019-01-01.csv"))); // another program's log
+                Assert.False(File.Exists(Path.Combine(logDir, "test_2020-01-01.csv")));
+                Assert.True(File.Exists(Path.Combine(logDir, "test_2020-01-02.csv")));
+            }
+        }
     }
 }

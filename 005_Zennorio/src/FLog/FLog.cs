@@ -235,7 +235,15 @@ namespace Zennorio.FLog
                 }
                 currentLogFile = logFile;
                 currentLogFileStartDate = logFileTimestamp.Date;
-                OnLogFileOpened_NotLocked(logFilePath, logFileTimestamp);
+                try
+                {
+                    OnLogFileOpened_NotLocked(logFilePath, logFileTimestamp);
+                }
+                catch(Exception e)
+                {
+                    CloseFileAndLogErrorToMemory("Failed to write to log file!", e);
+                    return false;
+                }
             }
 
             try
@@ -294,11 +302,11 @@ namespace Zennorio.FLog
 
         private static void FlushMemoryLogToFileLog_NotLocked()
         {
-            foreach (var logEntry in memoryLog)
+            while (memoryLog.Count > 0)
             {
-                currentLogFile.WriteRecord(logEntry);
+                currentLogFile.WriteRecord(memoryLog[0]);
+                memoryLog.RemoveAt(0); // only what was written: a failed write keeps the rest in memory
             }
-            memoryLog.Clear();
         }
 
         public static string FlushMemoryLogToString(bool writeHeaders)

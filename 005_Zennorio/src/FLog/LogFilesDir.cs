@@ -81,7 +81,7 @@ namespace Zennorio.FLog
             Directory.CreateDirectory(logFileDirPath);
 
             timestamp = DateTime.UtcNow;
-            filePath = Path.Combine(DirPath, ToFileName(timestamp));
+            filePath = Path.Combine(logFileDirPath, ToFileName(timestamp));
             isNewFile = !File.Exists(filePath);
             var stream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
             if(!isNewFile)
@@ -94,7 +94,7 @@ namespace Zennorio.FLog
         internal static void DeleteOldFiles()
         {
             var sortedDatePathTuples = ListFilePaths()
-                .Where(path => TryParseFileName(Path.GetFileName(path), out var _, out var _))
+                .Where(path => TryParseFileName(Path.GetFileName(path), out var prefix, out var _) && string.Equals(prefix, FileNamePrefix, StringComparison.OrdinalIgnoreCase))
                 .Select(path =>
                 {
                     _ = TryParseFileName(Path.GetFileName(path), out var _, out var date);

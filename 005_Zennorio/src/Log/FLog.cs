@@ -256,7 +256,15 @@ namespace Zennorio.Log
 
                 currentLogFile = logFile;
                 currentLogFileStartDate = timestamp.Date;
-                OnLogFileOpened_NotLocked(filePath, timestamp);
+                try
+                {
+                    OnLogFileOpened_NotLocked(filePath, timestamp);
+                }
+                catch (Exception ex)
+                {
+                    CloseFileAndLogErrorToMemory("Failed to write to log file!", ex);
+                    return false;
+                }
             }
 
             try
@@ -328,10 +336,11 @@ namespace Zennorio.Log
 
         private static void FlushMemoryLogToFileLog_NotLocked()
         {
-            foreach (var entry in memoryLog)
-                currentLogFile.WriteRecord(entry);
-
-            memoryLog.Clear();
+            while (memoryLog.Count > 0)
+            {
+                currentLogFile.WriteRecord(memoryLog[0]);
+                memoryLog.RemoveAt(0); // only what was written: a failed write keeps the rest in memory
+            }
         }
 
         /// <summary>

@@ -90,7 +90,7 @@ namespace Zennorio.Log
                 throw new InvalidOperationException("Please specify the log directory using FLog.DirPath");
 
             Directory.CreateDirectory(dirPath);
-            filePath = Path.Combine(DirPath, GetCurrentFileName(out timestamp));
+            filePath = Path.Combine(dirPath, GetCurrentFileName(out timestamp));
             isNewFile = !File.Exists(filePath);
 
             var fileStream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
@@ -103,7 +103,7 @@ namespace Zennorio.Log
         private static void EnforceFileCountQuota()
         {
             var logFiles = ListFilePaths()
-                .Where(path => TryParseFileName(Path.GetFileName(path), out _, out _))
+                .Where(path => TryParseFileName(Path.GetFileName(path), out var prefix, out _) && string.Equals(prefix, FileNamePrefix, StringComparison.OrdinalIgnoreCase))
                 .Select(path =>
                 {
                     TryParseFileName(Path.GetFileName(path), out _, out var timestamp);

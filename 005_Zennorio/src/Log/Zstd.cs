@@ -71,7 +71,14 @@ namespace Zennorio.Log
 
                 if (deleteSourceFilesOnceCompressed && compressed)
                 {
-                    File.Delete(sourceFilePath);
+                    try
+                    {
+                        File.Delete(sourceFilePath);
+                    }
+                    catch (Exception ex)
+                    {
+                        FLog.CloseFileAndLogErrorToMemory("Failed to delete compressed file: " + Path.GetFileName(sourceFilePath) + "! (not unexpected when multiple process instances are active)", ex);
+                    }
                 }
             }
         }

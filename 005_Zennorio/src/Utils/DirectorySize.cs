@@ -32,8 +32,8 @@ namespace Zennorio.Utils
 
                 var oldest = files[0];
                 files.RemoveAt(0);
-                oldest.Delete();
                 totalBytes -= oldest.Length;
+                oldest.Delete();
             }
 
             return totalBytes;
