@@ -98,6 +98,91 @@ namespace rootdetector2.Tests
             Assert.Equal(new[] { a, b }, RecentProjects.TryLoad());
         }
 
+        /// <summary>A saved project, listed as the recent project 1 of the File menu.</summary>
+        private static string SaveRecentProject(Model.Project project)
+        {
+            string path = Path.Combine(TestDirs.NewTempDir(), "tree.rdm");
+            Assert.True(project.TrySaveTo(path, out _, out _));
+            var recent = new string[0];
+            RecentProjects.Update(ref recent, path);
+            RecentProjects.Save(recent);
+            return path;
+        }
+
+        private static ToolStripItem RecentProjectMenuItem(Form form)
+        {
+            var file = (ToolStripMenuItem)form.MainMenuStrip.Items["fileToolStripMenuItem"];
+            file.ShowDropDown();
+            file.HideDropDown();
+            return file.DropDownItems["recentProjectMenuItem1"];
+        }
+
+        /// <summary>Answers each modal window of the given type that opens.</summary>
+        private static Timer Answer(string windowType, Func<DialogResult> answer, Action onAnswered)
+        {
+            var answerer = new Timer { Interval = 100 };
+            answerer.Tick += (sender, e) =>
+            {
+                foreach (var window in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == windowType).ToList())
+                {
+                    onAnswered();
+                    window.DialogResult = answer();
+                }
+            };
+            answerer.Start();
+            return answerer;
+        }
+
+        [Fact]
+        public void A_recent_project_opens_from_the_File_menu_after_the_offer_to_save_the_changes()
+        {
+            SaveRecentProject(Model.Project.CreateNew());
+            using (var form = StartMainForm())
+            {
+                ((ZennorioNumericUpDown)form.Controls.Find("numericUpDownVmax", true).Single()).Value = 2100;
+                Assert.EndsWith("unnamed.rdm*", form.Text);
+                var recentItem = RecentProjectMenuItem(form);
+                var answer = DialogResult.Cancel;
+                int questions = 0;
+                using (Answer("MessageBoxForm", () => answer, () => questions++))
+                {
+                    recentItem.PerformClick();
+                    Assert.Equal(1, questions);
+                    Assert.EndsWith("unnamed.rdm*", form.Text); // cancelled: the changes stay
+
+                    answer = DialogResult.No;
+                    recentItem.PerformClick();
+                }
+                Assert.Equal(2, questions);
+                Assert.EndsWith("tree.rdm", form.Text);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void An_edited_measurement_marks_the_project_as_modified()
+        {
+            var project = Model.Project.CreateNew();
+            var ring = new Model.Ring(UnitsNet.Length.FromMeters(1), UnitsNet.Angle.Zero, UnitsNet.Length.FromCentimeters(10));
+            ring.Measurements.Add(new Model.Measurement(num: 0, rawTimesUs: new[] { 500 }));
+            project.Rings.Add(ring);
+            SaveRecentProject(project);
+            using (var form = StartMainForm())
+            using (Answer("MessageBoxForm", () => DialogResult.No, () => { }))
+            using (Answer("EditMeasurementForm", () => DialogResult.OK, () => { }))
+            {
+                RecentProjectMenuItem(form).PerformClick();
+                Assert.EndsWith("tree.rdm", form.Text);
+                var grid = (DataGridView)form.Controls.Find("dataGridViewMeasurements", true).Single();
+                grid.Rows[0].Selected = true;
+                typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { EventArgs.Empty });
+                string titleAfterEdit = form.Text;
+                ((ToolStripMenuItem)form.MainMenuStrip.Items["fileToolStripMenuItem"]).DropDownItems["newProjectToolStripMenuItem"].PerformClick();
+                form.Close(); // (without rings: mono's closing grids change the ring selection)
+                Assert.EndsWith("tree.rdm*", titleAfterEdit);
+            }
+        }
+
         [Fact]
         public void A_message_sent_to_the_channel_reaches_its_receiver()
         {

@@ -51,6 +51,7 @@ namespace rootdetector2
         
         public ISerialConnection CurrentSerialConnection => (IsBle) ? LastBle : LastSerialPort;
         Color[] MessageColor = new Color[]{Color.Blue, Color.Green, Color.Black, Color.Orange, Color.Red };
+        Font displayBoldFont; // one for all messages (UI thread only)
 
         public CommunicationManager()
         {
@@ -140,7 +141,7 @@ namespace rootdetector2
                 try
                 {
                     displayWnd.SelectedText = string.Empty;
-                    displayWnd.SelectionFont = new Font(displayWnd.SelectionFont, FontStyle.Bold);
+                    displayWnd.SelectionFont = displayBoldFont ?? (displayBoldFont = new Font(displayWnd.SelectionFont, FontStyle.Bold));
                     displayWnd.SelectionColor = MessageColor[(int)type];
 
                     if (addNewLine)

@@ -131,7 +131,7 @@ namespace rootdetector2 {
 				UpdateVisibility(!success);
 				SetEnabled(openButton, true);
 				SetEnabled(comboBox, !success);
-				CanOpen = false;
+				CanOpen = !success;
 
 				this.TryBeginInvokeIfRequired(() => RemoveActiveDeviceFlags_CallFromUI(), false);
 			});

@@ -69,7 +69,7 @@ namespace rootdetector2
         {
             foreach (var file in files)
             {
-                if (string.Equals(file.ZipFilePath, zipPath, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(file.ZipFilePath, zipPath?.Unidecode()?.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

@@ -681,6 +681,7 @@ namespace rootdetector2
 					CurrentRing.Measurements[measIndex] = f.OutputMeasurement;
 					OnSelectedRingChanged();
 					CurrentMeasurement = f.OutputMeasurement;
+					MarkProjectAsModified();
 				}
 			} catch (Exception ex) { HandleException(ex); }
 		}
@@ -2634,6 +2635,8 @@ namespace rootdetector2
 			try {
 				var item = (ToolStripMenuItem)sender;
 				string projectFilePath = (string)item.Tag;
+				OfferProjectSaveIfModified(out bool cancel);
+				if (cancel) return;
 				openMeasurements(projectFilePath);
 			}
 			catch (Exception ex) { HandleException(ex); }

@@ -146,7 +146,7 @@ namespace rootdetector2
                     return;
                 }
 
-                owner.TryBeginInvokeIfRequired(() =>
+                bool invoked = owner.TryBeginInvokeIfRequired(() =>
                 {
                     try
                     {
@@ -158,6 +158,13 @@ namespace rootdetector2
                         Interlocked.Exchange(ref isFormShown, 0);
                     }
                 }, false);
+                if (!invoked)
+                {
+                    // The window went away meanwhile: save the report to be sent at the next start.
+                    Interlocked.Exchange(ref isFormShown, 0);
+                    if (!ErrorReportDirectory.TrySave(report, ReportsDirectory, out _, out Exception saveException))
+                        FLog.Warn("Failed to save the error report!", saveException);
+                }
             }
             catch (Exception ex)
             {

@@ -30,7 +30,7 @@ namespace rootdetector2
             foreach (int i in times)
             {
                 m1 += i;
-                m2 += i * i;
+                m2 += (double)i * i;
             }
             if (m1 > 0)
             {
