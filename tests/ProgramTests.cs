@@ -99,14 +99,13 @@ namespace rootdetector2.Tests
         }
 
         /// <summary>A saved project, listed as the recent project 1 of the File menu.</summary>
-        private static string SaveRecentProject(Model.Project project)
+        private static void SaveRecentProject(Model.Project project)
         {
             string path = Path.Combine(TestDirs.NewTempDir(), "tree.rdm");
             Assert.True(project.TrySaveTo(path, out _, out _));
             var recent = new string[0];
             RecentProjects.Update(ref recent, path);
             RecentProjects.Save(recent);
-            return path;
         }
 
         private static ToolStripItem RecentProjectMenuItem(Form form)
