@@ -31,7 +31,13 @@ namespace rootdetector2.Tests
         {
             var opened = new ManualResetEventSlim();
             string openedPath = null;
-            Action<string, DateTime> onOpened = (path, _) => { openedPath = path; opened.Set(); };
+            Action<string, DateTime> onOpened = (path, _) =>
+            {
+                if (Path.GetDirectoryName(path) != dir)
+                    return; // raised late for another test's file: FLog raises the event from a task
+                openedPath = path;
+                opened.Set();
+            };
             var messages = new List<string>();
             FLog.LogFileOpened += onOpened;
             FLog.Logging = entry => messages.Add(entry.Message);

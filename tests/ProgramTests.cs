@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Config.Net;
 using Xunit;
+using Zennorio.Log;
 using Zennorio.Utils;
 
 namespace rootdetector2.Tests
@@ -25,6 +26,9 @@ namespace rootdetector2.Tests
             Environment.SetEnvironmentVariable(ZennorioUtils.ServerUrlVariable, null);
             SerialCommunication.BleDeviceSearch.Stop(); // started by MainForm
             SerialCommunication.BluetoothRadioCheck.Stop();
+            // The MainForm's handlers stay on the static FLog events after the window is gone: they would log into the next test's files.
+            typeof(FLog).GetField(nameof(FLog.LogFileOpened), BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            FLog.Logging = null;
             typeof(MainForm).GetField("_currentLanguage", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 

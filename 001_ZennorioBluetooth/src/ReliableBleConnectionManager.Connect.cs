@@ -8,13 +8,20 @@ namespace Zennorio.Bluetooth
 	{
 		#region Device Connection (connecting)
 
-		private async void ConnectToDevice()
+		private void ConnectToDevice()
 		{
 			int attempt = Interlocked.Increment(ref currentConectToDeviceCount);
+			// Connect once ChangeStatusTo has raised Connecting (on any thread), so a quick connection raises Reachable after it.
+			Action<BtManagerStatus> connectOnce = null;
+			connectOnce = _ => { StatusChanged -= connectOnce; ConnectToDevice(attempt); };
+			StatusChanged += connectOnce;
+		}
+
+		private async void ConnectToDevice(int attempt)
+		{
 			BleDevice device = null;
 			try
 			{
-				await Task.Yield();  // Let ChangeStatusTo raise Connecting before a quick connection raises Reachable.
 				string address = AddressToConnectTo;
 				RaiseDebugLog($"Connecting to {address} (attempt {attempt})");
 				device = await BleDevice.ConnectAsync(address);
