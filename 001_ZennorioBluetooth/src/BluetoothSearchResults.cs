@@ -10,7 +10,6 @@ namespace Zennorio.Bluetooth
 {
     public static class BluetoothSearchResults
     {
-        // LockStrategy: TAP::2 [R.01]
         public static BluetoothSearchResults<BleDevice> CreateForBLE()
         {
             // No locking required here since the function doesn't need to access any shared state.
@@ -26,14 +25,12 @@ namespace Zennorio.Bluetooth
     public class BluetoothSearchResults<TDevice> : IBluetoothSearchResult
         where TDevice : BluetoothDeviceBase
     {
-        // LockStrategy: TAP::1 [L.04]
         public BluetoothSearchResults(DeviceWatcher<TDevice> deviceWatcher)
         {
             // No locking required overall since this is always called right after class instantiation.
 
             watcher = deviceWatcher ?? throw (new ArgumentNullException(nameof(deviceWatcher)));
             contentChangedTimer = ThreadSafeTimer.CreateStopped(OnContentChangedTimerTick);
-            // LockStrategy: TAP::1 [L.05]
             contentChangedTimer.Interval = TimeSpan.FromMilliseconds(500);
         }
 
@@ -79,7 +76,6 @@ namespace Zennorio.Bluetooth
 
         #region ** Synchronized access to the found devices list
 
-        // LockStrategy: TAP::1 [L.02]
         public Item[] GetSnapshot()
         {
             // This function doesn't need to be locked since it only accesses other already locked functions.
@@ -89,7 +85,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.06]
         private Item[] GetSnapshot_Core()
         {
             lock (listAccessLock)
@@ -106,7 +101,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.09]
         public bool TryGet(int index, out Item item)
         {
             // No (other) locking required here because this function doesn't need to know about
@@ -137,7 +131,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [R.04]
         private int IndexOf_Unlocked(TDevice device)
         {
             // No locking required since this is a synchronous function that is only called after
@@ -154,7 +147,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [R.05]
         private Item FindItem_Unlocked(TDevice device)
         {
             // No locking here because this function is synchronous and it is just called
@@ -169,7 +161,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.01]
         private void AddOrUpdate(TDevice device)
         {
             Item addedNewItem;
@@ -188,7 +179,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.08]
         private void MarkAsRemoved(TDevice device)
         {
             Item itemToBeRemoved;
@@ -213,7 +203,6 @@ namespace Zennorio.Bluetooth
 
         #region ** Search routine
 
-        // LockStrategy: TAP::1 [L.10]
         private void RegisterDeviceWatcherEvents(bool @add)
         {
             // Only locked functions are used here that do their work within one transaction.
@@ -233,7 +222,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.16]
         private void ReleaseDeviceWatcher(TDevice exceptDevice)
         {
             // Only locked functions are used here that do their work within one transaction.
@@ -243,7 +231,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.18]
         private void Watcher_DeviceAdded(TDevice device)
         {
             if (HasReleasedResources)
@@ -257,7 +244,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.19]
         private void Watcher_DeviceRemoved(TDevice device)
         {
             if (HasReleasedResources)
@@ -271,7 +257,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.20]
         private void Watcher_SearchStop()
         {
             if (HasReleasedResources)
@@ -285,7 +270,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.11]
         public void StartSearch(bool continuousSearch)
         {
             // No (other) locking required here since lower level functions handle synchronization.
@@ -310,7 +294,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.12]
         public void StopSearch()
         {
             // No (other) locking required here since lower level functions handle synchronization.
@@ -320,7 +303,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.14]
         private void StopSearch_Core()
         {
             // Only locked functions are used here.
@@ -372,7 +354,6 @@ namespace Zennorio.Bluetooth
         public event Action ContentChanged;
 
 
-        // LockStrategy: TAP::2 [R.01]
         private void RaiseContentChanged()
         {
             try
@@ -400,7 +381,6 @@ namespace Zennorio.Bluetooth
         }
 
 
-        // LockStrategy: TAP::1 [L.31]
         private void OnContentChangedTimerTick()
         {
             // Workaround for a small possibility of things happening while we're cleaning up.
@@ -453,7 +433,6 @@ namespace Zennorio.Bluetooth
 
             public string LastNameSeen
             {
-                // Locks strategy: TAP::2 [R.01] + LB::1
                 get
                 {
                     lock (syncLock)
@@ -484,7 +463,6 @@ namespace Zennorio.Bluetooth
 
             public int? RSSI
             {
-                // Locks strategy: TAP::2 [R.01]
                 get
                 {
 
@@ -498,7 +476,6 @@ namespace Zennorio.Bluetooth
 
             public bool IsVisible
             {
-                // Locks strategy: TAP::2 [R.01] + LB::1
                 get
                 {
                     lock (syncLock)
@@ -507,7 +484,6 @@ namespace Zennorio.Bluetooth
                     }
                 }
 
-                // Locks strategy: TAP::2 [R.01] + LB::1
                 internal set
                 {
                     lock (syncLock)
@@ -518,7 +494,6 @@ namespace Zennorio.Bluetooth
             }
 
 
-            // Locks strategy: TAP::1 [R.01]
             internal void OnSearchStart()
             {
                 Device.PropertyChanged -= Device_PropertyChanged; // once, also when a search starts again
@@ -526,14 +501,12 @@ namespace Zennorio.Bluetooth
             }
 
 
-            // Locks strategy: TAP::1 [R.01]
             internal void OnSearchStop()
             {
                 Device.PropertyChanged -= Device_PropertyChanged; // LBYL
             }
 
 
-            // LockStrategy: TAP::1 [L.34]
             private void Device_PropertyChanged(object sender, PropertyChangedEventArgs e)
             {
                 // Only locked functions are used here that do atomic operations.
