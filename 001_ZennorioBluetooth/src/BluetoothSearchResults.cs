@@ -15,9 +15,7 @@ namespace Zennorio.Bluetooth
             // No locking required here since the function doesn't need to access any shared state.
 
             var deviceWatcher = DeviceWatcher.CreateBleWatcher();
-            var searchResults = new BluetoothSearchResults<BleDevice>(deviceWatcher);
-
-            return searchResults;
+            return new BluetoothSearchResults<BleDevice>(deviceWatcher);
         }
     }
 
@@ -96,8 +94,7 @@ namespace Zennorio.Bluetooth
 
         IBluetoothSearchResultItem[] IBluetoothSearchResult.GetSnapshot()
         {
-            var result = GetSnapshot();
-            return result;
+            return GetSnapshot();
         }
 
 
@@ -125,8 +122,8 @@ namespace Zennorio.Bluetooth
 
         bool IBluetoothSearchResult.TryGet(int index, out IBluetoothSearchResultItem item)
         {
-            var result = TryGet(index, out var some);
-            item = some;
+            var result = TryGet(index, out var found);
+            item = found;
             return result;
         }
 
@@ -316,9 +313,9 @@ namespace Zennorio.Bluetooth
 
 
             var snapshotList = GetSnapshot_Core();
-            foreach (var chItem in snapshotList)
+            foreach (var item in snapshotList)
             {
-                chItem.OnSearchStop();
+                item.OnSearchStop();
             }
 
 
@@ -336,8 +333,7 @@ namespace Zennorio.Bluetooth
         // Returns the previous value.
         private bool SetHasContentChanged(bool newValue)
         {
-            var oldValue = (Interlocked.Exchange(ref _hasContentChanged, newValue ? 1 : 0) != 0);
-            return oldValue;
+            return (Interlocked.Exchange(ref _hasContentChanged, newValue ? 1 : 0) != 0);
         }
 
 

@@ -15,8 +15,7 @@ namespace Zennorio.Bluetooth
 
         public static Task<BleDevice[]> FindAllBleDevices()
         {
-            var task = FindBleDevices(BleAqs_AllDevices);
-            return task;
+            return FindBleDevices(BleAqs_AllDevices);
         }
 
 
@@ -35,12 +34,10 @@ namespace Zennorio.Bluetooth
 
         public static DeviceWatcher<BleDevice> CreateBleWatcher()
         {
-            var watcher =
-                new DeviceWatcher<BleDevice>(BleAqs_AllDevices,
-                                             RequestedProperties.LE_All,
-                                             devInfo => new BleDevice(devInfo),
-                                             isBLE: true);
-            return watcher;
+            return new DeviceWatcher<BleDevice>(BleAqs_AllDevices,
+                                                RequestedProperties.LE_All,
+                                                devInfo => new BleDevice(devInfo),
+                                                isBLE: true);
         }
     }
 }

@@ -19,8 +19,7 @@ namespace Zennorio.Bluetooth
 
         public static Task<BtClassicDevice[]> FindAllBtClassicDevices()
         {
-            var task = FindBtClassicDevices(BtClassicAqs_AllDevices);
-            return task;
+            return FindBtClassicDevices(BtClassicAqs_AllDevices);
         }
 
 
@@ -30,8 +29,7 @@ namespace Zennorio.Bluetooth
 
         public static Task<BtClassicDevice[]> FindPairedBtClassicDevices()
         {
-            var task = FindBtClassicDevices(BtClassicAqs_PairedOnly);
-            return task;
+            return FindBtClassicDevices(BtClassicAqs_PairedOnly);
         }
 
 
@@ -50,12 +48,10 @@ namespace Zennorio.Bluetooth
 
         public static DeviceWatcher<BtClassicDevice> CreateBtClassicWatcher()
         {
-            var watcher =
-                new DeviceWatcher<BtClassicDevice>(BtClassicAqs_AllDevices,
-                                                   RequestedProperties.Classic_All,
-                                                   devInfo => new BtClassicDevice(devInfo),
-                                                   isBLE: false);
-            return watcher;
+            return new DeviceWatcher<BtClassicDevice>(BtClassicAqs_AllDevices,
+                                                      RequestedProperties.Classic_All,
+                                                      devInfo => new BtClassicDevice(devInfo),
+                                                      isBLE: false);
         }
     }
 }

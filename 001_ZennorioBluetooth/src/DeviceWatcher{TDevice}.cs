@@ -24,10 +24,10 @@ namespace Zennorio.Bluetooth
             readonly Func<T, string> getId;
             readonly List<T> devices = new List<T>();
 
-            internal ThreadSafeDeviceList(Func<T, string> get)
+            internal ThreadSafeDeviceList(Func<T, string> getId)
             {
-                if (get == null) throw new ArgumentNullException("get");
-                getId = get;
+                if (getId == null) throw new ArgumentNullException(nameof(getId));
+                this.getId = getId;
             }
 
             int IndexOf_Unsafe(string id)
@@ -103,7 +103,7 @@ namespace Zennorio.Bluetooth
 
         readonly WinRT_DeviceWatcher watcher;
         readonly Func<WinRT_DeviceInformation, TDevice> wrapDeviceInfo;
-        readonly ThreadSafeDeviceList<TDevice> validDevices = new ThreadSafeDeviceList<TDevice>(device => ((BluetoothDeviceBase)device)?.DeviceInfoId);
+        readonly ThreadSafeDeviceList<TDevice> validDevices = new ThreadSafeDeviceList<TDevice>(device => device?.DeviceInfoId);
         readonly ThreadSafeDeviceList<WinRT_DeviceInformation> unusedDevices = new ThreadSafeDeviceList<WinRT_DeviceInformation>(device => device?.Id);
 
         internal DeviceWatcher(string aqsFilter, string[] additionalProperties, Func<WinRT_DeviceInformation, TDevice> wrap, bool isBLE)
@@ -131,9 +131,8 @@ namespace Zennorio.Bluetooth
 
         internal static async Task<WinRT_DeviceInformationCollection> FindAllAsync(string aqsFilter, string[] additionalProperties)
         {
-            WinRT_DeviceInformationCollection collection = await BtApiSemaphore.ExecuteAsync(async () => await WinRT_DeviceInformation.FindAllAsync(aqsFilter,
+            return await BtApiSemaphore.ExecuteAsync(async () => await WinRT_DeviceInformation.FindAllAsync(aqsFilter,
                 additionalProperties, WinRT_DeviceInformationKind.AssociationEndpoint).AsTask());
-            return collection;
         }
 
         int _restartOnStop;

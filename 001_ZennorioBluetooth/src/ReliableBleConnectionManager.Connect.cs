@@ -10,7 +10,7 @@ namespace Zennorio.Bluetooth
 
 		private void ConnectToDevice()
 		{
-			int attempt = Interlocked.Increment(ref currentConectToDeviceCount);
+			int attempt = Interlocked.Increment(ref currentConnectToDeviceCount);
 			// Connect once ChangeStatusTo has raised Connecting (on any thread), so a quick connection raises Reachable after it.
 			Action<BtManagerStatus> connectOnce = null;
 			connectOnce = _ => { StatusChanged -= connectOnce; ConnectToDevice(attempt); };
@@ -62,7 +62,7 @@ namespace Zennorio.Bluetooth
 		{
 			return !IsDisposed &&
 				Status_NoDisposeCheck == BtManagerStatus.Connecting &&
-				attempt == Interlocked.CompareExchange(ref currentConectToDeviceCount, 0, 0);
+				attempt == Interlocked.CompareExchange(ref currentConnectToDeviceCount, 0, 0);
 		}
 
 		#endregion

@@ -816,7 +816,7 @@ namespace Zennorio.Bluetooth
 		private BleDevice _deviceCurrentlyConnectedTo;  // Interlocked value
 		private CancellationTokenSource _noDataTimeout;  // Interlocked value
 
-		private int currentConectToDeviceCount = 0;
+		private int currentConnectToDeviceCount = 0;
 
 		private Tuple<string, string> _lastDeviceInfo;
 		private readonly object lastDeviceInfoLock = new object();
