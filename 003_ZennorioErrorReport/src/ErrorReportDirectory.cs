@@ -205,8 +205,8 @@ namespace Zennorio.ErrorReport
                 }
 
                 await ErrorReportSender.SendAsync(filePath, token, progress: progress);
-                var isSuccesofyllyDeleted = TryDeleteFile(filePath);
-                return Tuple.Create(isSuccesofyllyDeleted, (Exception)null);
+                var isSuccessfullyDeleted = TryDeleteFile(filePath);
+                return Tuple.Create(isSuccessfullyDeleted, (Exception)null);
             }
             catch (Exception ex)
             {

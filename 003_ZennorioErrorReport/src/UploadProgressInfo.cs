@@ -10,9 +10,9 @@ namespace Zennorio.ErrorReport
         {
             private readonly IProgress<int> target;
 
-            internal Converter(IProgress<int> t)
+            internal Converter(IProgress<int> target)
             {
-                this.target = t ?? throw new ArgumentNullException(nameof(t));
+                this.target = target ?? throw new ArgumentNullException(nameof(target));
             }
 
             public void Report(UploadProgressInfo info)

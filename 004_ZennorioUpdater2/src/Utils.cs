@@ -32,7 +32,7 @@ namespace Zennorio.Updater2
 			// https://stackoverflow.com/questions/31140812/how-to-detect-whether-windows-is-10-or-11-using-c-sharp
 			if (int.TryParse(CurrentBuild, NumberStyles.Integer, CultureInfo.InvariantCulture, out int CurrentBuildInt) && (CurrentBuildInt >= 22000)) ProductName = ProductName.Replace(@"Windows 10", @"Windows 11");
 
-			return ProductName + p(DisplayVersion) + p(CSDVersion) + @" (build " + CurrentBuild + p(UBR?.ToString(CultureInfo.InvariantCulture), '.') + @")";
+			return ProductName + WithPrefix(DisplayVersion) + WithPrefix(CSDVersion) + @" (build " + CurrentBuild + WithPrefix(UBR?.ToString(CultureInfo.InvariantCulture), '.') + @")";
 		}
 		private static T HKLM_GetValue<T>(string path, string key, T errorResult = default(T))
 		{
@@ -69,10 +69,10 @@ namespace Zennorio.Updater2
 					}
 					finally { mo.Dispose(); }
 			items.Sort();
-			var result = ((items != null) && (items.Count > 0)) ? string.Join(@",", items.ToArray()) : (string)null;
+			var result = ((items != null) && (items.Count > 0)) ? string.Join(@",", items.ToArray()) : null;
 			return result?.Trim();
 		}
 
-		internal static string p(string str, char prefix = ' ') { return !string.IsNullOrWhiteSpace(str) ? prefix + str.Trim() : string.Empty; }
+		internal static string WithPrefix(string str, char prefix = ' ') { return !string.IsNullOrWhiteSpace(str) ? prefix + str.Trim() : string.Empty; }
 	}
 }
