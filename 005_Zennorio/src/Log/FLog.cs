@@ -363,8 +363,7 @@ namespace Zennorio.Log
                         logFile.WriteRecord(entry);
 
                     memoryLog.Clear();
-                    var csvString = writer.ToString();
-                    return csvString;
+                    return writer.ToString();
                 }
                 catch
                 {

@@ -112,9 +112,9 @@ namespace Zennorio.Log
 
             while (logFiles.Count > MaxFileCount)
             {
-                var last = logFiles[0];
+                var oldest = logFiles[0];
                 logFiles.RemoveAt(0);
-                File.Delete(last.filePath);
+                File.Delete(oldest.filePath);
             }
         }
 
