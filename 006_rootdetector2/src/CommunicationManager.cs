@@ -38,10 +38,9 @@ namespace rootdetector2
             set 
             {
                 var curConn = CurrentSerialConnection;
-                bool bBle = value;
 
-                int originalIsBleValue = Interlocked.Exchange(ref _isBle, bBle ? 1 : 0);
-                if (originalIsBleValue == (bBle ? 1 : 0))
+                int originalIsBleValue = Interlocked.Exchange(ref _isBle, value ? 1 : 0);
+                if (originalIsBleValue == (value ? 1 : 0))
                     return; // no change
 
                 curConn.Close();
@@ -73,7 +72,7 @@ namespace rootdetector2
             if (string.IsNullOrEmpty(msg))
                 return;
 
-            bool bSourceIsBle = (object)source == LastBle;
+            bool bSourceIsBle = source == LastBle;
             if (IsBle != bSourceIsBle)
                 return;
 
@@ -188,19 +187,19 @@ namespace rootdetector2
         {
             try
             {
-                var ss = CurrentSerialConnection;
-                if (ss.IsOpen)
-                    ss.Close();
+                var previousConnection = CurrentSerialConnection;
+                if (previousConnection.IsOpen)
+                    previousConnection.Close();
 
                 IsBle = device.IsBle;
-                var sc = CurrentSerialConnection;
+                var connection = CurrentSerialConnection;
 
                 if (device.IsBle)
                     LastBle.DeviceAddress = device.BleAddress;
                 else
                     LastSerialPort.PortName = device.PortName;
 
-                sc.Open();
+                connection.Open();
                 DisplayData(MessageType.Normal, ((IsBle) ? "Bluetooth" : "Port") + " opened at " + DateTime.Now.ToString());
 
                 try
@@ -234,11 +233,11 @@ namespace rootdetector2
         {
             try
             {
-                var s = CurrentSerialConnection;
-                if (s.IsOpen == false)
+                var connection = CurrentSerialConnection;
+                if (connection.IsOpen == false)
                     return;
 
-                s.Close();
+                connection.Close();
                 DisplayData(MessageType.Normal, ((IsBle) ? "Bluetooth" : "Port") + " closed at " + DateTime.Now.ToString());
             }
             catch (Exception ex)
@@ -397,8 +396,7 @@ namespace rootdetector2
                 FLog.Warn($"{nameof(BluetoothSerialPortInfo)}.{nameof(BluetoothSerialPortInfo.FindPorts)}() failed.", ex);
             }
 
-            var mergedDevices = SerialPortInfo.Merge(comPorts,btPorts);
-            return mergedDevices;
+            return SerialPortInfo.Merge(comPorts,btPorts);
         }
 
     }

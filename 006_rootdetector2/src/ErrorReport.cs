@@ -28,9 +28,9 @@ namespace rootdetector2
         public void AddFile(string filePath)
             => AddFile(filePath, Path.GetFileName(filePath));
 
-        public void AddFile(string nativefilePath, string zipFilePath)
+        public void AddFile(string nativeFilePath, string zipFilePath)
         {
-            if (!File.Exists(nativefilePath))
+            if (!File.Exists(nativeFilePath))
             {
                 throw new FileNotFoundException();
             }
@@ -45,7 +45,7 @@ namespace rootdetector2
                 throw new ArgumentException("ZIP path already in use!");
             }
 
-            var attachment = new Attachment(Path.GetFullPath(nativefilePath), zipFilePath);
+            var attachment = new Attachment(Path.GetFullPath(nativeFilePath), zipFilePath);
             files.Add(attachment);
         }
 
@@ -279,11 +279,11 @@ namespace rootdetector2
                     TryComputeLength(out var size);
                     var uploaded = 0L;
 
-                    using (var sinput = await this.content.ReadAsStreamAsync())
+                    using (var input = await this.content.ReadAsStreamAsync())
                     {
                         while (true)
                         {
-                            var length = sinput.Read(buffer, 0, buffer.Length);
+                            var length = input.Read(buffer, 0, buffer.Length);
                             if (length <= 0)
                             {
                                 break;

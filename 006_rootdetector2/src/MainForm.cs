@@ -48,13 +48,13 @@ namespace rootdetector2
 
 
 		internal readonly CommunicationManager comm;
-		private readonly ZennorioReader/*!*/ fr;
+		private readonly ZennorioReader/*!*/ zennorioReader;
 		internal readonly IRootDetectorSettings settings;
 		private readonly Receiver ipcReceiver;
 		internal Project currentProject = Project.CreateNew();
 		internal string currentProjectFilePath;
 		private bool isProjectModified;
-		private List<int>/*!*/ ts;
+		private List<int>/*!*/ timesUs;
 		private IContainer components;
 		private RichTextBox richTextBoxLogs;
 		private ListBox listBoxTime;
@@ -157,8 +157,8 @@ namespace rootdetector2
 			InitializeComponent();
 
 			comm = new CommunicationManager();
-			fr = new ZennorioReader(dataReceiveInt, OnMetadataReceived);
-			ts = new List<int>();
+			zennorioReader = new ZennorioReader(dataReceiveInt, OnMetadataReceived);
+			timesUs = new List<int>();
 
 			settings = LoadSettings();
 			LoadCurrentLanguage(settings);
@@ -254,12 +254,12 @@ namespace rootdetector2
 			if (number <= 30) return;
 			this.TryBeginInvokeIfRequired(() => { try {
 				this.listBoxTime.Items.Add(number.ToString());
-				this.ts.Add(number);
+				this.timesUs.Add(number);
 				this.buttonStore.Enabled = CanClickStoreButton;
 				UpdateTimeListboxDeleteButtons();
 			} catch (Exception ex) { HandleException(ex); } });
 			
-			int count = this.ts.Count;
+			int count = this.timesUs.Count;
 			if (count < 3)
 				SoundPlayer.BeginPlayDing();
 			else
@@ -268,13 +268,13 @@ namespace rootdetector2
 
 		private void OnMetadataReceived(F3DMetadata/*!*/ metadata) {
 			try {
-				int batteryPercentage = metadata.Battery;
-				double chargeInVolts = batteryPercentage / 10d;
+				int batteryDecivolts = metadata.Battery;
+				double chargeInVolts = batteryDecivolts / 10d;
 
 				int percentage = 0;
-				if (batteryPercentage > 85)
+				if (batteryDecivolts > 85)
 					percentage = 100;
-				else if (batteryPercentage >= 80)
+				else if (batteryDecivolts >= 80)
 					percentage = 50;
 				else
 					percentage = 0;
@@ -292,7 +292,7 @@ namespace rootdetector2
 
 		private bool CanClickStoreButton {
 			get {
-				bool hasNonzeroCount = ts?.Count > 0 && numericUpDownN.Value.HasValue;
+				bool hasNonzeroCount = timesUs?.Count > 0 && numericUpDownN.Value.HasValue;
 				if (!hasNonzeroCount) return false;
 
 				var ring = CurrentRing;
@@ -316,14 +316,14 @@ namespace rootdetector2
 					if (CurrentRing == null) return; // Not added!
 				}
 
-				var newMeasurement = new Measurement(num/*!*/: (int)numericUpDownN.Value.Value, rawTimesUs: ts);
+				var newMeasurement = new Measurement(num/*!*/: (int)numericUpDownN.Value.Value, rawTimesUs: timesUs);
 				Measurement oldMeasurement = CurrentRing?.Measurements?.FirstOrDefault(m => m.NumSteps == newMeasurement.NumSteps);
 
 				CurrentRing?.Measurements?.Remove(oldMeasurement);
 				CurrentRing?.Measurements?.Add(newMeasurement);
 				
 				ClearCurrentMeasurementSelection_WithoutUpdatingPlotOrChart();
-				this.ts.Clear();
+				this.timesUs.Clear();
 				this.listBoxTime.Items.Clear();
 				this.buttonStore.Enabled = CanClickStoreButton;
 				UpdateTimeListboxDeleteButtons();
@@ -793,7 +793,7 @@ namespace rootdetector2
 			numericUpDownVmin.Value = (decimal/*!*/)Project.DefaultVMin.MetersPerSecond;
 			numericUpDownVmax.Value = (decimal/*!*/)Project.DefaultVMax.MetersPerSecond;
 
-			ts.Clear();
+			timesUs.Clear();
 			richTextBoxLogs.Clear();
 			listBoxTime.Items.Clear();
 			checkBoxAutoIncrement.Checked = true;
@@ -843,7 +843,7 @@ namespace rootdetector2
 				currentProject?.ClearAndDisposeEmbeddedLogFiles();
 				currentProject = Project.CreateNew();
 				currentProjectFilePath = null;
-				ts.Clear();
+				timesUs.Clear();
 				richTextBoxLogs.Clear();
 				listBoxTime.Items.Clear();
 
@@ -1889,7 +1889,7 @@ namespace rootdetector2
 					connectionControl.LastBleDeviceOpened_CallFromUI = ble;
 					connectionControl.SelectedSerialDevice_CallFromUI = mcu;
 				}
-				comm.dataReceiveCallback = fr.dataReceived;
+				comm.dataReceiveCallback = zennorioReader.dataReceived;
 				
 				string[] cmdLineArgs = Environment.GetCommandLineArgs().Skip(1).ToArray();
 				if (cmdLineArgs.Length > 0 && File.Exists(cmdLineArgs[0]) && cmdLineArgs[0].EndsWith(".rdm", StringComparison.OrdinalIgnoreCase)) {
@@ -2000,7 +2000,7 @@ namespace rootdetector2
 			try {
 				int idx = listBoxTime.SelectedIndex;
 				if (idx == -1) return;
-				ts.RemoveAt(idx);
+				timesUs.RemoveAt(idx);
 				listBoxTime.Items.RemoveAt(idx);
 				buttonStore.Enabled = CanClickStoreButton;
 				UpdateTimeListboxDeleteButtons();
@@ -2010,7 +2010,7 @@ namespace rootdetector2
 
 		private void buttonDeleteAllTimes_Click(object sender, EventArgs e) {
 			try {
-				ts.Clear();
+				timesUs.Clear();
 				listBoxTime.Items.Clear();
 				buttonStore.Enabled = CanClickStoreButton;
 				UpdateTimeListboxDeleteButtons();
@@ -2054,11 +2054,11 @@ namespace rootdetector2
 				object droppedObject = e.Data.GetData(DataFormats.FileDrop);
 				if (droppedObject == null) return; // Can happen.
 
-				var filename = (string[])droppedObject; // Null after e.Data.GetDataPresent is impossible as format must match
-				if (filename.Length > 0) {
+				var filenames = (string[])droppedObject; // Null after e.Data.GetDataPresent is impossible as format must match
+				if (filenames.Length > 0) {
 					OfferProjectSaveIfModified(out bool cancel);
 					if (cancel) return;
-					projectFilePath = filename[0];
+					projectFilePath = filenames[0];
 					openMeasurements(projectFilePath);
 				}
 			}
@@ -2162,7 +2162,7 @@ namespace rootdetector2
 					Directory.CreateDirectory(appSettingsDir);
 					File.WriteAllText(iniFilePath, string.Empty);
 				}
-				return new ConfigurationBuilder<IRootDetectorSettings>().UseIniFile(Path.Combine(appSettingsDir, "rootdetector2.ini")).Build();
+				return new ConfigurationBuilder<IRootDetectorSettings>().UseIniFile(iniFilePath).Build();
 			}
             catch (Exception ex) { FLog.Warn("Failed to read settings file!", ex); return null; }
         }
@@ -2224,7 +2224,7 @@ namespace rootdetector2
                 
 				languagesComboBox.Items.Clear();
 				languagesComboBox.Items.AddRange(
-                    AllTranslations.SupportedLanguages.Select(static l => GetLangugeDisplayName(l)).ToArray()
+                    AllTranslations.SupportedLanguages.Select(static l => GetLanguageDisplayName(l)).ToArray()
 				);
 				languagesComboBox.SelectedIndex = Math.Max(0, selectionIndex);
 			} finally {
@@ -2246,7 +2246,7 @@ namespace rootdetector2
 			} catch (Exception ex) { HandleException(ex); }
 		}
 
-		private static string GetLangugeDisplayName(CultureInfo/*!*/ language) {
+		private static string GetLanguageDisplayName(CultureInfo/*!*/ language) {
 			if (language == null) throw new ArgumentNullException(nameof(language));
 			string nativeName = (language.Parent ?? language).NativeName; //get only the language part even if its a country
 			string[] s = nativeName.Split((char[])null);
@@ -2312,7 +2312,7 @@ namespace rootdetector2
 			return FormattableString.Invariant($"{rect.IsMaximized},{rect.Location.X},{rect.Location.Y},{rect.Size.Width},{rect.Size.Height}");
 		}
 		
-        internal static bool df(string str, out int value) => int.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
+        internal static bool TryParseInt(string str, out int value) => int.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
 
 		private static bool TryParseWindowRect(string str, out WindowRect rect) {
 			rect = null;
@@ -2322,7 +2322,7 @@ namespace rootdetector2
 				if (strs.Length != 5) return false;
 				bool isMaximized;
 				int x, y, w, h;
-				if (bool.TryParse(strs[0], out isMaximized) && df(strs[1], out x) && df(strs[2], out y) && df(strs[3], out w) && df(strs[4], out h)) {
+				if (bool.TryParse(strs[0], out isMaximized) && TryParseInt(strs[1], out x) && TryParseInt(strs[2], out y) && TryParseInt(strs[3], out w) && TryParseInt(strs[4], out h)) {
 					rect = new WindowRect(isMaximized, new Point(x, y), new Size(w, h));
 					return true;
 				}
@@ -2551,10 +2551,10 @@ namespace rootdetector2
 					singleStepAngle = Angle.FromDegrees(360);
 				} else {
                     // We need to re-calculate the single step - the best we can do is take the median of the angles around the current ring
-					double[] medianStepAngle = dataPoints.Select(t => t.angle).Zip(dataPoints.Skip(1).Select(t => t.angle), (a, b) => (a, b)).Select(t => Ring.NormalizeAngleDeg(t.b.Degrees - t.a.Degrees)).OrderBy(a => a).ToArray();
-					int m = medianStepAngle.Length / 2;
-					bool isOdd = medianStepAngle.Length % 2 != 0;
-					singleStepAngle = Angle.FromDegrees(isOdd ? (medianStepAngle[m]) : (medianStepAngle[m] + medianStepAngle[m-1])/2);
+					double[] stepAngles = dataPoints.Select(t => t.angle).Zip(dataPoints.Skip(1).Select(t => t.angle), (a, b) => (a, b)).Select(t => Ring.NormalizeAngleDeg(t.b.Degrees - t.a.Degrees)).OrderBy(a => a).ToArray();
+					int m = stepAngles.Length / 2;
+					bool isOdd = stepAngles.Length % 2 != 0;
+					singleStepAngle = Angle.FromDegrees(isOdd ? (stepAngles[m]) : (stepAngles[m] + stepAngles[m-1])/2);
 				}
 			}
 		}

@@ -37,9 +37,9 @@ namespace rootdetector2.Model
         /// <returns></returns>
         public static JObject ParseJsonObjectFile(string filePath)
         {
-            using (var stringReader = new StreamReader(filePath))
+            using (var streamReader = new StreamReader(filePath))
             {
-                using (var textReader = CreateJsonTextReader(stringReader))
+                using (var textReader = CreateJsonTextReader(streamReader))
                 {
                     return JObject.Load(textReader);
                 }
@@ -130,10 +130,10 @@ namespace rootdetector2.Model
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
-                if (value is double) { var valueCast = (double)value; writer.WriteRawValue(JsonHelper.ToString(valueCast)); return; }
-                if (value is float) { var valueCast = (float)value; writer.WriteRawValue(JsonHelper.ToString(valueCast)); return; }
-                if (value is decimal) { var valueCast = (decimal)value; writer.WriteRawValue(JsonHelper.ToString(valueCast)); return; }
-                if (value is int) { var valueCast = (int)value; writer.WriteRawValue(JsonHelper.ToString(valueCast)); return; }
+                if (value is double doubleValue) { writer.WriteRawValue(JsonHelper.ToString(doubleValue)); return; }
+                if (value is float floatValue) { writer.WriteRawValue(JsonHelper.ToString(floatValue)); return; }
+                if (value is decimal decimalValue) { writer.WriteRawValue(JsonHelper.ToString(decimalValue)); return; }
+                if (value is int intValue) { writer.WriteRawValue(JsonHelper.ToString(intValue)); return; }
                 throw new ArgumentException("Invalid type!");
             }
 

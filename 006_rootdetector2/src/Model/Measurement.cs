@@ -19,9 +19,7 @@ namespace rootdetector2.Model
             if (!IsValidRawTimesUs(rawTimesUs))
                 throw new ArgumentException("Must specify at least one time measurement!");
             NumSteps = num;
-            var list = new List<int>();
-            list.AddRange(rawTimesUs);
-            RawTimesUs = list;
+            RawTimesUs = new List<int>(rawTimesUs);
         }
         /// <summary>
         /// Number of steps the motor was moved.
@@ -35,7 +33,7 @@ namespace rootdetector2.Model
         /// <summary>
         /// List of time readings at each chain impedance.
         /// </summary>
-        public Duration[] Times => RawTimesUs.Select(ms => Duration.FromMicroseconds(ms)).ToArray();
+        public Duration[] Times => RawTimesUs.Select(us => Duration.FromMicroseconds(us)).ToArray();
         internal static bool IsValidRawTimesUs(IReadOnlyList<int> timesUs)
         {
             if (timesUs == null)
