@@ -10,7 +10,7 @@ export RD2_STANDINS=${RD2_STANDINS:-/tmp/rd2-standins}
 mkdir -p "$RD2_STANDINS"
 cd "$root"
 
-dotnet build 006_rootdetector2/rootdetector2.csproj -nologo -v q >/dev/null
+dotnet build rootdetector2/rootdetector2.csproj -nologo -v q >/dev/null
 dotnet build stubs/Server/ZennorioServer.csproj -nologo -v q >/dev/null
 gcc -shared -fPIC -O2 -o stubs/device/libptyshim.so stubs/device/ptyshim.c -ldl
 printf '</usr/share/alsa/alsa.conf>\npcm.!default { type null }\n' > "$RD2_STANDINS/asound-null.conf"
@@ -34,5 +34,5 @@ tail -n0 -F "$RD2_STANDINS/ble-commands" 2>/dev/null | stubs/device/device-simul
 sleep 1
 
 run=(env ALSA_CONFIG_PATH="$RD2_STANDINS/asound-null.conf" LD_PRELOAD="$root/stubs/device/libptyshim.so"
-     mono 006_rootdetector2/bin/Debug/net48/rootdetector2.exe "$@")
+     mono rootdetector2/bin/Debug/net48/rootdetector2.exe "$@")
 if [ -n "${DISPLAY:-}" ]; then "${run[@]}"; else xvfb-run -a -s "-screen 0 1280x800x24" "${run[@]}"; fi
